@@ -134,10 +134,11 @@ namespace DrateZo
                 string src_fn = Path.GetFileName(src_path);
                 string dst_path = Path.Combine(dst_dir, src_fn);
                 // Names not starting with a letter or digit are copied as they are, never passed
-                // to the codec. In place this overwrites the file with itself.
+                // to the codec. In place there is nothing to copy.
                 if (!Char.IsLetterOrDigit(src_fn[0])) {
                     try {
-                        File.Copy(src_path, dst_path, true);
+                        if (src_dir != dst_dir)
+                            File.Copy(src_path, dst_path, true);
                     } catch (Exception ex) {
                         Console.Write("File.Copy(" + src_path + ", " + dst_path + ") : ");
                         Console.WriteLine(ex.Message);
