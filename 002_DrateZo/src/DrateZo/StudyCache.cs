@@ -402,7 +402,6 @@ namespace DrateZo
 					data.Add(hash[pos]);
 				}
 				fl.Add(new SOPInstanceObject(new string(path, 0, path_length), data));
-				fl.Add(new SOPInstanceObject(new string(path, 0, path_length), data));
 				ptr += length;
 			}
 		}
