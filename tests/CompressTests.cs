@@ -5,15 +5,16 @@ using System.Xml;
 using Xunit;
 
 // Runs the built EVROLIACompress.exe under Mono as its user does.
-public class CompressTests
+public class CompressTests : IDisposable
 {
-    const string JpegBaseline = "1.2.840.10008.1.2.4.50";
+    const string JpegBaseline = "1.2.840.10008.1.2.4.50", JpegLossless = "1.2.840.10008.1.2.4.57";
+    readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-    static string Run(string cwd, params string[] args)
+    string Run(params string[] args)
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EVROLIACompress.exe");
         ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args));
-        psi.WorkingDirectory = cwd;
+        psi.WorkingDirectory = dir;
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         using (Process p = Process.Start(psi)) {
@@ -24,15 +25,18 @@ public class CompressTests
         }
     }
 
-    static string NewTree()
+    public CompressTests()
     {
-        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "src", "sub"));
         Elements.WriteImage(Path.Combine(dir, "src", "image.dcm"));
         Elements.WriteImage(Path.Combine(dir, "src", "sub", "image2.dcm"));
         File.WriteAllText(Path.Combine(dir, "src", "notes.txt"), "not DICOM");
         File.WriteAllText(Path.Combine(dir, "src", ".hidden"), "hidden");
-        return dir;
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
     }
 
     static bool HasTransferSyntax(string path, string uid)
@@ -43,16 +47,14 @@ public class CompressTests
     [Fact]
     public void FewerThanThreeArgumentsPrintUsageOnly()
     {
-        string dir = NewTree();
-        Assert.StartsWith("usage:", Run(dir, "2", "0"));
+        Assert.StartsWith("usage:", Run("2", "0"));
         Assert.Empty(Directory.GetFiles(dir));
     }
 
     [Fact]
     public void EncodesTreeIntoDestination()
     {
-        string dir = NewTree();
-        Run(dir, "2", "0", "src", "dst");
+        Run("2", "0", "src", "dst");
 
         Assert.True(HasTransferSyntax(Path.Combine(dir, "dst", "image.dcm"), JpegBaseline));
         Assert.True(HasTransferSyntax(Path.Combine(dir, "dst", "sub", "image2.dcm"), JpegBaseline));
@@ -71,11 +73,10 @@ public class CompressTests
     [Fact]
     public void EncodesTreeInPlace()
     {
-        string dir = NewTree();
-        Run(dir, "4", "0", "src");
+        Run("4", "0", "src");
 
-        Assert.True(HasTransferSyntax(Path.Combine(dir, "src", "image.dcm"), "1.2.840.10008.1.2.4.57"));
-        Assert.True(HasTransferSyntax(Path.Combine(dir, "src", "sub", "image2.dcm"), "1.2.840.10008.1.2.4.57"));
+        Assert.True(HasTransferSyntax(Path.Combine(dir, "src", "image.dcm"), JpegLossless));
+        Assert.True(HasTransferSyntax(Path.Combine(dir, "src", "sub", "image2.dcm"), JpegLossless));
         Assert.Empty(Directory.GetFiles(dir, "*.tmp", SearchOption.AllDirectories));
         Assert.Equal("not DICOM", File.ReadAllText(Path.Combine(dir, "src", "notes.txt")));
         Assert.Equal("hidden", File.ReadAllText(Path.Combine(dir, "src", ".hidden")));

@@ -39,7 +39,11 @@ public class StudyCacheTests
     {
         string file = Path.GetTempFileName();
         File.WriteAllBytes(file, cache);
-        return new StudyCache().GetRemoteDicomStudy(new Uri(file).AbsoluteUri);
+        try {
+            return new StudyCache().GetRemoteDicomStudy(new Uri(file).AbsoluteUri);
+        } finally {
+            File.Delete(file);
+        }
     }
 
     [Fact]
