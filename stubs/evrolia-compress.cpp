@@ -56,8 +56,8 @@ extern "C" unsigned Compress(const char16_t *src, const char16_t *dst, int ts, i
         return reply(E_FAIL, std::string("cannot read: ") + cond.text(), capacity, message);
     DcmDataset *ds = ff.getDataset();
     DcmXfer from(ds->getOriginalXfer());
+    bool lossy = ts == 2 || ts == 3;
     if (from.isEncapsulated() && ts >= 2) {
-        bool lossy = ts == 2 || ts == 3;
         int bit = (ts < 6 && from.getXfer() == xfers[ts]) ? 8
             : from.isLossless() ? (lossy ? -1 : 9) : (lossy ? 11 : 10);
         if (bit < 0 || !(opt & (1 << bit)))
@@ -77,7 +77,7 @@ extern "C" unsigned Compress(const char16_t *src, const char16_t *dst, int ts, i
         return reply(0, "PNG", capacity, message);
     }
     DJ_RPLossy quality((opt & 0xff) ? (opt & 0xff) : 90);
-    cond = ds->chooseRepresentation(xfers[ts], ts == 2 || ts == 3 ? &quality : nullptr);
+    cond = ds->chooseRepresentation(xfers[ts], lossy ? &quality : nullptr);
     if (cond.good() && !ds->canWriteXfer(xfers[ts]))
         cond = EC_CannotChangeRepresentation;
     if (cond.good())

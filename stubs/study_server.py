@@ -38,7 +38,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             where = urllib.parse.parse_qs(url.query, keep_blank_values=True).get("where", [""])[0]
             try:
                 # The where clause is given SQL and goes into the query as it comes.
-                found = db.execute("SELECT %s FROM STUDY WHERE %s" % (", ".join(COLUMNS), where)).fetchall()
+                found = db.execute("SELECT * FROM STUDY WHERE %s" % where).fetchall()
             except sqlite3.Error as e:
                 return self.send_error(500, str(e))
             xml = ['<?xml version="1.0" encoding="utf-8"?>',
