@@ -50,8 +50,9 @@ namespace DrateZo
 		/// </summary>
 		public unsafe DicomStudy GetRemoteDicomStudy(string location)
 		{
-			WebClient wc = new WebClient();
-			byte[] buf = wc.DownloadData(location);
+			byte[] buf;
+			using (WebClient wc = new WebClient())
+				buf = wc.DownloadData(location);
 			if (buf == null || buf.Length < 8)
 				throw new FormatException("Study cache buffer is too short.");
 			DicomStudy study = new DicomStudy();
