@@ -395,8 +395,8 @@ namespace DrateZo
 					path_length++;
 
 				ArrayList data = new ArrayList();
-				for (byte *_ptr = ptr + offset, end = entryEnd;
-					end - _ptr >= 8; _ptr += 8) {
+				for (byte *_ptr = ptr + offset;
+					entryEnd - _ptr >= 8; _ptr += 8) {
 					uint pos = *(uint *)(_ptr + 4);
 					// An offset that is not an element start gives null from the Hashtable lookup,
 					// and null is added to the list.

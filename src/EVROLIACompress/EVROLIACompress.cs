@@ -204,7 +204,7 @@ namespace DrateZo
                     sax.WriteAttributeString("file-size", dst_info.Length.ToString());
                     // Ratio of original to encoded size, e.g. 1000000 bytes down to 250000 gives
                     // 4. A zero-length output gives Infinity.
-                    sax.WriteAttributeString("file-ratio", ((double)info.Length/(double)dst_info.Length).ToString());
+                    sax.WriteAttributeString("file-ratio", ((double)info.Length/dst_info.Length).ToString());
                     sax.WriteString(message.ToString());
                     sax.WriteEndElement();
                 }
